@@ -627,13 +627,7 @@ namespace RMSLib.UI
 
         void picImage_Paint(object sender, PaintEventArgs e)
         {
-            // The copy is drawn back over the surface and the index badge is painted on top of it,
-            // at the top-left corner.
-            Bitmap bitmap = new Bitmap(this.picImage.ClientSize.Width, this.picImage.ClientSize.Height, e.Graphics);
-            this.picImage.DrawToBitmap(bitmap, this.picImage.ClientRectangle);
-
-            e.Graphics.DrawImage(bitmap, 0, 0);
-
+            // The index badge is painted on top of the image, at the top-left corner.
             if (m_selectedImageIndex >= 0 && m_selectedImageIndex <= m_photos.Count - 1)
             {
                 e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;

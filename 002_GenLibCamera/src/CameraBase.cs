@@ -13,8 +13,6 @@ using System.Runtime.InteropServices;
 using DirectShowLib;
 
 using GenLib.Utils;
-using GenLib.Barcode;
-using GenLib.SoundMemory;
 
 namespace GenLib.Camera
 {
@@ -198,7 +196,7 @@ namespace GenLib.Camera
 				if (System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus != PowerLineStatus.Online
 					&& !m_powerWentOffline)
 				{
-					Log.Add("Power cable is now offline.", LogSource);
+					Logger.Info(LogSource, "Power cable is now offline.");
 					m_powerWentOffline = true;
 				}
 

@@ -42,7 +42,7 @@ namespace GenLib.Camera
 					}
 					catch (Exception ex)
 					{
-						Log.Add(String.Format("Error loading image from \"{0}\": {1}", Filename, ex.Message), LogSource);
+						Logger.Error(LogSource, String.Format("Error loading image from \"{0}\": {1}", Filename, ex.Message));
 					}
 				}
 				return m_image;

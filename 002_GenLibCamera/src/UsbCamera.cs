@@ -33,7 +33,7 @@ namespace GenLib.Camera
 			List<CameraInfo> list = new List<CameraInfo>();
 
 			DsDevice[] videoInputDevices = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
-			Log.Add(String.Format("{0} devices found.", videoInputDevices.Length), LogSource);
+			Logger.Info(LogSource, String.Format("{0} devices found.", videoInputDevices.Length));
 
 			for (int i = 0; i < videoInputDevices.Length; i++)
 			{
