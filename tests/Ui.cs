@@ -33,6 +33,24 @@ namespace Tests
             return (T)parent.Controls.Find(name, true)[0];
         }
 
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Starts a script of stubs/ with its arguments; the caller kills it.</summary>
+        public static Process StartStub(string script, string arguments)
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Weighbridge.slnx")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            return Process.Start(new ProcessStartInfo("bash", $"\"{Path.Combine(root, "stubs", script)}\" {arguments}") { UseShellExecute = false });
+        }
+
         public static string TempFolder()
         {
             var path = Path.Combine(Path.GetTempPath(), "wbtest-" + Guid.NewGuid().ToString("N"));
