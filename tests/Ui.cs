@@ -48,7 +48,7 @@ namespace Tests
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "Weighbridge.slnx")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
-            return Process.Start(new ProcessStartInfo("bash", $"\"{Path.Combine(root, "stubs", script)}\" {arguments}") { UseShellExecute = false });
+            return Process.Start(new ProcessStartInfo(Path.Combine(root, "stubs", script), arguments) { UseShellExecute = false });
         }
 
         public static string TempFolder()

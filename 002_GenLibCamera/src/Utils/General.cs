@@ -36,4 +36,20 @@ namespace GenLib.Utils
 			return TimeSpan.FromSeconds((double)Stopwatch.GetTimestamp() / Stopwatch.Frequency);
 		}
 	}
+
+	//==============================================================
+	public static class Shared
+	{
+		/// <summary>
+		/// The innermost of the exception's inner exceptions, or the exception itself.
+		/// </summary>
+		public static Exception FindInnerMostException(Exception ex)
+		{
+			while (ex.InnerException != null)
+			{
+				ex = ex.InnerException;
+			}
+			return ex;
+		}
+	}
 }

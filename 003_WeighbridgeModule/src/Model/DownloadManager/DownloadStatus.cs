@@ -1,0 +1,11 @@
+namespace WeighbridgeModule.Model.DownloadManager
+{
+    enum DownloadStatus
+    {
+        Pending,
+        Downloading,
+        Completed,
+        Warning,
+        ErrorOccured
+    }
+}
