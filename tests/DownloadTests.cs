@@ -131,6 +131,7 @@ namespace Tests
             var first = prices.LastCompletedTime;
             Assert.True(Ui.PumpUntil(() => prices.LastCompletedTime > first, 10000));
             manager.CancelAll();
+            WeighbridgeServer.WaitUntilIdle(manager, 10000);
         }
 
         [Fact]
@@ -149,19 +150,17 @@ namespace Tests
         {
             var manager = new DatasetDownloadManager(m_server.Start());
             m_server.Stop();
-            var trucks = Task(manager, "Trucks");
             var log = Ui.CaptureLog(() =>
             {
                 using (var form = new MainForm(manager))
                 {
                     form.Show();
                     manager.StartAll();
-                    // The server is down, so the trucks task retries every 5 s, ten times.
-                    Ui.Pump(3000);
-                    Assert.Equal(DownloadStatus.Downloading, trucks.Status);
+                    // The server is down, so the paged tasks retry every 5 s, ten times.
+                    Assert.True(Ui.PumpUntil(() => System.Text.RegularExpressions.Regex.Matches(Ui.LogSoFar, @"\(1/10\)").Count == 4, 10000));
                     form.Close();
                 }
-                Assert.True(Ui.PumpUntil(() => trucks.Status != DownloadStatus.Downloading, 8000));
+                Assert.True(WeighbridgeServer.WaitUntilIdle(manager, 8000));
             });
             Assert.Contains("Download cancelled, 0 items downloaded", log);
         }

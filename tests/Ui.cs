@@ -58,14 +58,21 @@ namespace Tests
             return path;
         }
 
+        static StringWriter s_log;
+        static TextWriter s_writer;
+
+        /// <summary>What the running CaptureLog has logged so far.</summary>
+        public static string LogSoFar { get { lock (s_writer) return s_log.ToString(); } }
+
         public static string CaptureLog(Action action)
         {
             var old = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(log));
+            s_log = new StringWriter();
+            s_writer = TextWriter.Synchronized(s_log);
+            Console.SetOut(s_writer);
             try { action(); }
             finally { Console.SetOut(old); }
-            return log.ToString();
+            return s_log.ToString();
         }
     }
 }

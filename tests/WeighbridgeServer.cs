@@ -46,6 +46,8 @@ namespace Tests
             // Download workers report back on the thread pool, not through a WinForms context that
             // an earlier test's control left on this thread.
             System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            // Ten workers start at once; Mono's thread pool would add threads for them slowly.
+            System.Threading.ThreadPool.SetMinThreads(32, 32);
             Program.Settings = new Settings { ServiceUrl = Url, UserName = "operator", Password = "secret", SearchBookingsInLastDays = 7 };
             Program.InstallationSettings = new InstallationSettings { ScaleSiteName = "Test Site", SiteNumber = "12" };
             SQLiteDb.Open(Path.Combine(Folder, "test.db"));
@@ -85,6 +87,12 @@ namespace Tests
         public void Dispose()
         {
             Stop();
+        }
+
+        /// <summary>Waits for every task to end, so none writes into the next test's database.</summary>
+        public static bool WaitUntilIdle(DatasetDownloadManager manager, int timeoutMs)
+        {
+            return Ui.PumpUntil(() => manager.Items.All(t => t.Status != DownloadStatus.Downloading), timeoutMs);
         }
 
         public static void Download(DatasetDownloadTask task)

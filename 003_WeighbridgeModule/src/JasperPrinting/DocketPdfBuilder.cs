@@ -340,7 +340,7 @@ namespace WeighbridgeModule.JasperPrinting
 			var param = GenerateTemplateValues(session, ticket, customer, driver);
 			const string templateFilename = "Template.xml";
 			return DoCreatePdf(param, templateFilename, jasperFilename, Program.AppDataPath + "\\Dockets\\",
-				string.Format("Docket_{0}_{1:yyyy-MM-dd}_{1:HH-mm-ss}.pdf", ticket.TicketNumber, DateTime.Now));
+				string.Format("Docket_{0}_{1:yyyy-MM-dd}_{1:HH-mm-ss}.pdf", ticket.TicketNumber, DateTime.Now), out error);
 		}
 
 		private static void FillDriverInfo(ExtDriver driver, Dictionary<string, string> param)
@@ -409,16 +409,15 @@ namespace WeighbridgeModule.JasperPrinting
 			// second share a file name.
 			var outputFilename = $"Overweight_{offence.TruckNum}_{offence.Time:yyyy-MM-dd}_{offence.Time:HH-mm-ss}.pdf";
 
-			return DoCreatePdf(param, templateFilename, jasperFilename, Program.AppDataPath + "\\OverweightNotice\\", outputFilename);
+			return DoCreatePdf(param, templateFilename, jasperFilename, Program.AppDataPath + "\\OverweightNotice\\", outputFilename, out error);
 		}
 		
 		/// <summary>
-		/// Returns the PDF path, or an empty string on failure. The error text stays local and does
-		/// not reach the out parameter of the callers.
+		/// Returns the PDF path, or an empty string on failure with the error text in error.
 		/// </summary>
-		private static string DoCreatePdf(Dictionary<string, string> param, string templateFilename, string jasperFilename, string outputFolder, string outputFile)
+		private static string DoCreatePdf(Dictionary<string, string> param, string templateFilename, string jasperFilename, string outputFolder, string outputFile, out string error)
 		{
-			var error = string.Empty;
+			error = null;
 			var appFolder = Path.Combine(Program.AppDataPath, "JasperPrinting");
 			
 			// Generate the PDF content

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using GenLib.Periphery.Scale;
 using GenLib.Utils;
 using WeighbridgeModule.Repository;
 using WeighbridgeModule.Service;
@@ -55,6 +57,40 @@ namespace WeighbridgeModule.Model
         }
 
         /// <summary>
+        /// The vendors that are sub-locations.
+        /// </summary>
+        public List<Vendor> SubLocations => SQLiteDb.Conn.Table<Vendor>().ToList().FindAll(v => v.IsSubLocation);
+
+        /// <summary>
+        /// The waste types that have a price.
+        /// </summary>
+        public List<WasteType> WasteTypesWithPrice
+        {
+            get
+            {
+                var priced = new HashSet<string>(SQLiteDb.Conn.Table<BillingInfo>().ToList().Select(p => p.WasteType));
+                return SQLiteDb.Conn.Table<WasteType>().ToList().FindAll(w => priced.Contains(w.Code));
+            }
+        }
+
+        /// <summary>
+        /// The ticket's density (net tonnes per m3 of its container type) and the part of the
+        /// swing rate it falls in; Error tells why it can't be worked out.
+        /// </summary>
+        public SwingRateInfo GetSwingRateInfo(Ticket ticket, BillingInfo rate)
+        {
+            var info = new SwingRateInfo { Container = SQLiteDb.Conn.Find<ContainerType>(ticket.ContainerType ?? "") };
+            if (info.Container == null || info.Container.VolumeM3 <= 0)
+            {
+                info.Error = $"No volume is known for container type \"{ticket.ContainerType}\".";
+                return info;
+            }
+            info.Density = ticket.WeightNetCombined.ConvertTo(UnitOfMessure.Tonnes).Value / info.Container.VolumeM3;
+            info.Name = info.Density > rate.SwingDensity ? "Excess weight" : "Volume";
+            return info;
+        }
+
+        /// <summary>
         /// Downloads the whole dataset into its table; without reload, what the table already
         /// holds is used instead.
         /// </summary>
@@ -66,6 +102,14 @@ namespace WeighbridgeModule.Model
             }
             SQLiteDb.ReplaceAll(download());
         }
+    }
+
+    class SwingRateInfo
+    {
+        public string Error { get; set; }
+        public string Name { get; set; }
+        public double Density { get; set; }
+        public ContainerType Container { get; set; }
     }
 
     class Token
