@@ -45,8 +45,8 @@ class Handler(BaseHTTPRequestHandler):
         body = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}")
         if self.path != "/api/logon":
             return self.reply(404, {"Message": "Not found"})
-        user = body.get("UserName")
-        if load()["Users"].get(user) is None or load()["Users"][user] != body.get("Password"):
+        user, users = body.get("UserName"), load()["Users"]
+        if user not in users or users[user] != body.get("Password"):
             return self.reply(401, {"Message": "The user name or password is incorrect."})
         token = uuid.uuid4().hex
         TOKENS.add(token)
