@@ -42,9 +42,9 @@ namespace Tests
                 Assert.True(manager.AllCriticalAreReady);
             }
             var db = SQLiteDb.Conn;
-            Assert.Equal(new[] { 1, 2, 1, 1, 1, 2, 2, 2500, 1200, 2, 2 }, new[] { db.Table<ContainerType>().Count(), db.Table<WasteType>().Count(),
+            Assert.Equal(new[] { 1, 2, 1, 1, 1, 2, 1, 2500, 1200, 2, 2 }, new[] { db.Table<ContainerType>().Count(), db.Table<WasteType>().Count(),
                 db.Table<Vendor>().Count(), db.Table<BillingInfo>().Count(), db.Table<TermsCode>().Count(), db.Table<RouteSummary>().Count(),
-                db.Table<Booking>().Count() + 1, db.Table<Truck>().Count(), db.Table<TruckTrailer>().Count(), db.Table<Customer>().Count(),
+                db.Table<Booking>().Count(), db.Table<Truck>().Count(), db.Table<TruckTrailer>().Count(), db.Table<Customer>().Count(),
                 db.Table<WasteInventory>().Count() });
             Assert.Equal(2, db.Table<Suburb>().Count());
             Assert.All(db.Table<RouteSummary>().ToList(), r => Assert.True(r.Date >= DateTime.Today.AddDays(-7)));

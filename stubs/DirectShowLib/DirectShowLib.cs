@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -206,15 +207,15 @@ namespace DirectShowLib
 
 		public int Run()
 		{
-			foreach (var source in m_filters.FindAll(f => f is CaptureFilter))
-				((CaptureFilter)source).Start();
+			foreach (var source in m_filters.OfType<CaptureFilter>())
+				source.Start();
 			return HResult.S_OK;
 		}
 
 		public int Stop()
 		{
-			foreach (var source in m_filters.FindAll(f => f is CaptureFilter))
-				((CaptureFilter)source).Stop();
+			foreach (var source in m_filters.OfType<CaptureFilter>())
+				source.Stop();
 			return HResult.S_OK;
 		}
 
