@@ -3,7 +3,7 @@
 # second) as an MJPEG stream at http://127.0.0.1:PORT/cam.mjpg, one client at a time, until stopped.
 # Usage: stubs/ipcamera.sh PORT
 port=${1:?usage: stubs/ipcamera.sh PORT}
-trap 'kill $! 2>/dev/null; exit 0' TERM INT
+trap 'kill $! 2>/dev/null; wait $!; exit 0' TERM INT
 while true; do
   ffmpeg -nostdin -loglevel error -re -f lavfi -i testsrc=size=640x480:rate=5 \
     -f mpjpeg -listen 1 "http://127.0.0.1:$port/cam.mjpg" &

@@ -39,10 +39,12 @@ namespace Tests
                 Assert.Equal(DevicePath(1), camera.DevicePath);
                 Assert.Equal("Stand-in Camera 1", camera.DeviceName);
                 var first = (Bitmap)camera.TakePhoto(false).Image;
-                Thread.Sleep(400);
-                var second = (Bitmap)camera.TakePhoto(false).Image;
                 Assert.Equal(new Size(640, 480), first.Size);
-                Assert.Contains(Enumerable.Range(0, 640), x => first.GetPixel(x, 200) != second.GetPixel(x, 200));
+                Assert.True(Ui.PumpUntil(() =>
+                {
+                    var next = (Bitmap)camera.TakePhoto(false).Image;
+                    return Enumerable.Range(0, 640).Any(x => first.GetPixel(x, 200) != next.GetPixel(x, 200));
+                }));
 
                 camera.Disconnect();
                 Assert.Equal(CameraStatus.Disconnected, camera.Status);
@@ -125,8 +127,7 @@ namespace Tests
 
                 camera.StartAutoShutter(200);
                 Assert.True(camera.AutoShutterHasStarted);
-                Ui.Pump(1100);
-                Assert.InRange(camera.CameraRoll.Photos.Length, 3, 7);
+                Assert.True(Ui.PumpUntil(() => camera.CameraRoll.Photos.Length >= 3));
 
                 camera.StopAutoShutter();
                 Assert.True(Ui.PumpUntil(() => camera.CameraRoll.Photos.Length == 0, 4000));

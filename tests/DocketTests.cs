@@ -198,14 +198,14 @@ namespace Tests
         public void DocketPrintsEveryPageOnThePrinter()
         {
             var pdf = DocketPdfBuilder.CreatePdf(m_session, MakeTicket(), MakeCustomer(), null, "Docket.jrxml", out var error).Replace('\\', '/');
-            var printed = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF"));
-            var before = printed.Exists ? printed.GetFiles().Length : 0;
+            var printed = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+            var before = Directory.Exists(printed) ? Directory.GetFiles(printed).Length : 0;
 
             Assert.Null(DocketPrinter.Print(pdf, "PDF"));
-            Assert.True(Ui.PumpUntil(() => printed.Exists && printed.GetFiles().Length > before, 30000));
-            var output = printed.GetFiles().OrderBy(f => f.LastWriteTime).Last();
-            Assert.True(Ui.PumpUntil(() => Run("pdfinfo", $"\"{output.FullName}\"").Contains("Pages:"), 10000));
-            Assert.Equal(PageCount(pdf), PageCount(output.FullName));
+            Assert.True(Ui.PumpUntil(() => Directory.Exists(printed) && Directory.GetFiles(printed).Length > before, 30000));
+            var output = new DirectoryInfo(printed).GetFiles().OrderBy(f => f.LastWriteTime).Last().FullName;
+            Assert.True(Ui.PumpUntil(() => Run("pdfinfo", $"\"{output}\"").Contains("Pages:"), 10000));
+            Assert.Equal(PageCount(pdf), PageCount(output));
             Assert.True(PageCount(pdf) > 1);
 
             Assert.StartsWith("Error occured when printing docket: ", DocketPrinter.Print(pdf, "NoSuchPrinter"));

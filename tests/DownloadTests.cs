@@ -32,15 +32,15 @@ namespace Tests
                 form.Show();
                 manager.StartAll();
                 Assert.True(Ui.PumpUntil(() => manager.Items.All(t => t.Status == DownloadStatus.Completed), 60000));
-                Ui.Pump(200);
                 var rows = form.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().ToList();
                 int[] counts = { 1, 2, 1, 1, 1, 2, 2500, 2, 2, 2 };
                 Assert.Equal(manager.Items.Select(t => t.Title), rows.Select(r => r.Text));
-                for (int i = 0; i < rows.Count; i++)
-                    Assert.StartsWith($"Downloaded {counts[i]} items at ", rows[i].SubItems[1].Text);
-                Assert.Equal("All critical datasets are ready.", form.Controls.OfType<Label>().Single().Text);
+                Assert.True(Ui.PumpUntil(() => Enumerable.Range(0, rows.Count).All(i => rows[i].SubItems[1].Text.StartsWith($"Downloaded {counts[i]} items at "))));
+                Assert.True(Ui.PumpUntil(() => form.Controls.OfType<Label>().Single().Text == "All critical datasets are ready."));
                 Assert.True(manager.AllCriticalAreReady);
+                form.Close();
             }
+            Assert.True(WeighbridgeServer.WaitUntilIdle(manager, 10000));
             var db = SQLiteDb.Conn;
             Assert.Equal(new[] { 1, 2, 1, 1, 1, 2, 1, 2500, 1200, 2, 2 }, new[] { db.Table<ContainerType>().Count(), db.Table<WasteType>().Count(),
                 db.Table<Vendor>().Count(), db.Table<BillingInfo>().Count(), db.Table<TermsCode>().Count(), db.Table<RouteSummary>().Count(),
@@ -131,7 +131,7 @@ namespace Tests
             var first = prices.LastCompletedTime;
             Assert.True(Ui.PumpUntil(() => prices.LastCompletedTime > first, 10000));
             manager.CancelAll();
-            WeighbridgeServer.WaitUntilIdle(manager, 10000);
+            Assert.True(WeighbridgeServer.WaitUntilIdle(manager, 10000));
         }
 
         [Fact]

@@ -16,13 +16,13 @@ namespace Tests
         public IpCameraTests()
         {
             m_standIn = Ui.StartStub("ipcamera.sh", m_port.ToString());
-            System.Threading.Thread.Sleep(500);
+            Assert.True(Ui.PumpUntil(() => Ui.Listening(m_port), 15000));
         }
 
         public void Dispose()
         {
             m_camera.Dispose();
-            m_standIn.Kill();
+            Ui.StopStub(m_standIn);
         }
 
         string Url { get { return $"http://127.0.0.1:{m_port}/cam.mjpg"; } }

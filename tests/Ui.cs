@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -42,7 +43,22 @@ namespace Tests
             return port;
         }
 
-        /// <summary>Starts a script of stubs/ with its arguments; the caller kills it.</summary>
+        /// <summary>Whether something listens on the loopback port, read without connecting to it.</summary>
+        public static bool Listening(int port)
+        {
+            return File.ReadLines("/proc/net/tcp").Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                .Any(f => f[1] == $"0100007F:{port:X4}" && f[3] == "0A");
+        }
+
+        /// <summary>Stops a script of stubs/ with SIGTERM, which its trap handles, and waits until it has ended.</summary>
+        public static void StopStub(Process process)
+        {
+            if (!process.HasExited)
+                Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+            process.WaitForExit();
+        }
+
+        /// <summary>Starts a script of stubs/ with its arguments; the caller stops it.</summary>
         public static Process StartStub(string script, string arguments)
         {
             var root = AppDomain.CurrentDomain.BaseDirectory;

@@ -29,7 +29,7 @@ namespace CameraExample
                 : (CameraBase)new UsbCamera();
             using (camera)
             {
-                camera.DisplayName = isUrl ? new Uri(args[0]).Host : args[0];
+                camera.DisplayName = args[0];
                 camera.TimestampOnPhoto = true;
                 camera.CameraNameOnPhoto = true;
                 camera.KeepAllPhotosOnDisk = true;
