@@ -71,16 +71,17 @@ namespace Tests
         public void OverlayIsBurnedIntoThePhotoAndPhotosAreKeptOnDisk()
         {
             var archive = Ui.TempFolder();
-            using (var camera = new UsbCamera { KeepAllPhotosInPath = archive, DisplayName = "GATE 1" })
+            using (var camera = new UsbCamera { KeepAllPhotosInPath = archive })
             {
                 camera.Connect(DevicePath(0));
                 // The test pattern's bars are vertical, so without text the top rows equal a
-                // lower one.
+                // lower one; the name overlay of a camera with no name adds none.
+                camera.CameraNameOnPhoto = true;
                 var plain = (Bitmap)camera.TakePhoto(false).Image;
                 Assert.True(RowsEqual(plain, 8, 200));
 
                 camera.TimestampOnPhoto = true;
-                camera.CameraNameOnPhoto = true;
+                camera.DisplayName = "GATE 1";
                 camera.KeepAllPhotosOnDisk = true;
                 Photo photo = null;
                 camera.PhotoTaken += (s, e) => photo = e.Photo;
@@ -124,10 +125,16 @@ namespace Tests
                 camera.CameraRoll.PhotoRemoved += (s, e) => Interlocked.Add(ref removed, e.Photos.Count);
                 camera.Connect(DevicePath(0));
                 camera.CameraRoll.Clear();
+                // A failing handler neither ends the process nor stops the shots.
+                camera.PhotoTaken += (s, e) => throw new InvalidOperationException("handler failed");
 
-                camera.StartAutoShutter(200);
-                Assert.True(camera.AutoShutterHasStarted);
-                Assert.True(Ui.PumpUntil(() => camera.CameraRoll.Photos.Length >= 3));
+                var log = Ui.CaptureLog(() =>
+                {
+                    camera.StartAutoShutter(200);
+                    Assert.True(camera.AutoShutterHasStarted);
+                    Assert.True(Ui.PumpUntil(() => camera.CameraRoll.Photos.Length >= 3));
+                });
+                Assert.Contains("Auto shutter error: handler failed", log);
 
                 camera.StopAutoShutter();
                 Assert.True(Ui.PumpUntil(() => camera.CameraRoll.Photos.Length == 0, 4000));

@@ -121,6 +121,19 @@ namespace Tests
             // A null truck time is never replaced by the trailer's.
             ticket.TrailerTicket.Enabled = true;
             Assert.Equal("N/A", Docket(ticket)["second_weight_datetime"]);
+
+            // Unfilled tokens on either side of a filled one are stripped alone.
+            var template = Path.Combine(Program.AppDataPath, "JasperPrinting", "Template.xml");
+            var original = File.ReadAllText(template);
+            try
+            {
+                File.WriteAllText(template, original.Replace("</docket>", "<both>{{none_a}}{{ticket_number}}{{none_b}}</both></docket>"));
+                Assert.Equal("T1001", Docket(ticket)["both"]);
+            }
+            finally
+            {
+                File.WriteAllText(template, original);
+            }
         }
 
         [Fact]
@@ -162,6 +175,11 @@ namespace Tests
             values = Docket(ticket);
             Assert.Equal("False", values["swing_rate_enabled"]);
             Assert.Equal("", values["swing_rate_name"]);
+
+            // Without a session the swing rate is not resolved, and its fields print blank.
+            Assert.NotEqual("", DocketPdfBuilder.CreatePdf(null, ticket, null, null, "Docket.jrxml", out var error));
+            Assert.Null(error);
+            Assert.Equal(new[] { "", "N/A" }, new[] { "swing_rate_enabled", "operator" }.Select(k => Input()[k]));
         }
 
         [Fact]

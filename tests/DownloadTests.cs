@@ -148,7 +148,15 @@ namespace Tests
         [Fact]
         public void ClosingTheWindowCancelsRunningDownloads()
         {
-            var manager = new DatasetDownloadManager(m_server.Start());
+            var session = m_server.Start();
+            // A paged download cancelled after its first page is not taken as downloaded.
+            var trucks = Task(new DatasetDownloadManager(session), "Trucks");
+            trucks.ProgressChanged += (s, e) => trucks.CancelDownload();
+            WeighbridgeServer.Download(trucks);
+            Assert.Equal(DownloadStatus.ErrorOccured, trucks.Status);
+            Assert.True(trucks.NeverBeenDownloaded);
+
+            var manager = new DatasetDownloadManager(session);
             m_server.Stop();
             var log = Ui.CaptureLog(() =>
             {

@@ -67,6 +67,19 @@ namespace Tests
             Assert.Contains($">>> Connecting to IP camera: \"{Url}\"", log);
             Assert.DoesNotContain("p@ss", log);
             Assert.DoesNotContain(Uri.EscapeDataString(m_camera.Password), log);
+
+            // Credentials written in the URL itself stay out of the log too.
+            m_camera.Disconnect();
+            Assert.True(Ui.PumpUntil(() => Ui.Listening(m_port), 15000));
+            log = Ui.CaptureLog(() =>
+            {
+                Connect($"http://admin:secret@127.0.0.1:{m_port}/cam.mjpg");
+                Assert.Equal(CameraStatus.Connected, m_camera.Status);
+                m_camera.Disconnect();
+            });
+            Assert.Contains($"Initing IP camera: \"{Url}\"", log);
+            Assert.Contains($"Stopped streaming from: {Url}", log);
+            Assert.DoesNotContain("secret", log);
         }
 
         [Fact]

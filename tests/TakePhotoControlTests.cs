@@ -116,9 +116,15 @@ namespace Tests
             Assert.Throws<InvalidOperationException>(() => m_control.LoadPhotosForJob("J1"));
 
             var root = Ui.TempFolder();
-            var job = Directory.CreateDirectory(Path.Combine(root, "J1")).FullName;
-            for (int i = 0; i < 3; i++)
-                using (var bitmap = new Bitmap(20 + i, 10)) bitmap.Save(Path.Combine(job, $"p{i}.png"));
+            // A job's photos are as wide as the numbers given.
+            Func<string, int[], string> makeJob = (name, widths) =>
+            {
+                var folder = Directory.CreateDirectory(Path.Combine(root, name)).FullName;
+                for (int i = 0; i < widths.Length; i++)
+                    using (var bitmap = new Bitmap(widths[i], 10)) bitmap.Save(Path.Combine(folder, $"p{i}.png"));
+                return folder;
+            };
+            var job = makeJob("J1", new[] { 20, 21, 22 });
             File.WriteAllText(Path.Combine(job, "notes.txt"), "not a photo");
             m_control.FileManager = new FileManager(root);
 
@@ -134,6 +140,21 @@ namespace Tests
             Assert.Equal(4, m_control.Photos.Count);
             Assert.Equal(1, m_control.SelectedImageIndex);
             Assert.Equal(21, Find<PictureBox>("picImage").Image.Width);
+
+            // An unchanged index still shows the refreshed list and its count.
+            using (var bitmap = new Bitmap(24, 10)) bitmap.Save(Path.Combine(job, "p4.png"));
+            m_control.UpdateImageList();
+            Assert.Equal(1, m_control.SelectedImageIndex);
+            Assert.Same(m_control.Photos[1].Image, Find<PictureBox>("picImage").Image);
+            Assert.Equal("Photo (5)", Find<Button>("btnShowPhotoView").Text);
+
+            // A job of one photo shows it; the next job, at the same index, shows its own.
+            makeJob("J2", new[] { 30 });
+            m_control.LoadPhotosForJob("J2");
+            Assert.Equal(30, Find<PictureBox>("picImage").Image.Width);
+            makeJob("J3", new[] { 40, 41 });
+            m_control.LoadPhotosForJob("J3");
+            Assert.Equal(40, Find<PictureBox>("picImage").Image.Width);
 
             m_control.LoadPhotosForJob("NONE");
             Assert.Empty(m_control.Photos);

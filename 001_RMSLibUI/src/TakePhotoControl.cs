@@ -422,8 +422,9 @@ namespace RMSLib.UI
             set
             {
                 // Setting the same index again returns here without redrawing. For this reason
-                // ShowFirstPhoto and ShowLastPhoto call OnSelectedImageIndexChanged themselves, so
-                // a reload still refreshes the displayed image.
+                // ShowFirstPhoto, ShowLastPhoto and the job photo loaders call
+                // OnSelectedImageIndexChanged themselves, so a reload still refreshes the displayed
+                // image.
                 if (m_selectedImageIndex == value) return;
                 m_selectedImageIndex = value;
                 OnSelectedImageIndexChanged();
@@ -544,9 +545,9 @@ namespace RMSLib.UI
             }
 
             // The initial selection is the photo just before the middle of the list. For example,
-            // 6 photos select index 2 and 1 photo selects index -1, which leaves picImage showing
-            // its previous image.
-            SelectedImageIndex = m_photos.Count / 2 - 1;
+            // 6 photos select index 2, 1 photo selects index 0 and no photo selects index -1.
+            SelectedImageIndex = m_photos.Count == 1 ? 0 : m_photos.Count / 2 - 1;
+            OnSelectedImageIndexChanged();
 
             // The view switches to photo view only when the job has photos. Otherwise the current
             // mode is kept.
@@ -584,7 +585,9 @@ namespace RMSLib.UI
                 m_photos.AddRange(recordList);
                 // This uses the same middle-of-list rule as LoadPhotosForJob. The index is set
                 // after the list is refilled, so OnSelectedImageIndexChanged reads the new photos.
-                SelectedImageIndex = recordList.Count / 2 - 1;
+                SelectedImageIndex = recordList.Count == 1 ? 0 : recordList.Count / 2 - 1;
+                OnSelectedImageIndexChanged();
+                UpdateButtonsStatus();
             }
             else
             {
@@ -638,6 +641,7 @@ namespace RMSLib.UI
                 brush.Color = Color.FromArgb(100, 100, 100, 100);
                 e.Graphics.FillEllipse(brush, rect);
                 e.Graphics.DrawEllipse(Pens.White, rect);
+                brush.Dispose();
 
 
                 Font font = new Font(SystemFonts.DefaultFont, FontStyle.Bold);

@@ -147,6 +147,12 @@ namespace GenLib.Camera
 
 			m_reconnectTimer.Enabled = false;
 			m_reconnectTimer.Dispose();
+
+			// The auto shutter timer re-arms itself, so it is disposed here to stop it for good.
+			if (m_autoShutterTimer != null)
+			{
+				m_autoShutterTimer.Dispose();
+			}
 		}
 		//--------------------------------------------------------------
 		public short BitPerPix
@@ -284,7 +290,7 @@ namespace GenLib.Camera
 		{
 			String text = String.Empty;
 			if (CameraNameOnPhoto)
-				text = DisplayName;
+				text = DisplayName ?? String.Empty;
 
 			if (TimestampOnPhoto)
 			{
@@ -499,15 +505,26 @@ namespace GenLib.Camera
 			m_autoShutterTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
 			// Expiry runs on every tick, even when stopped or disconnected, so the roll still
-			// empties over time.
-			m_cameraRoll.RemoveOldPhotos();
-			if (m_autoShutterHasStarted && Status == CameraStatus.Connected)
+			// empties over time. An error is logged, so it neither ends the process nor the timer.
+			try
 			{
-				TakePhoto(false);
+				m_cameraRoll.RemoveOldPhotos();
+				if (m_autoShutterHasStarted && Status == CameraStatus.Connected)
+				{
+					TakePhoto(false);
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Warn(LogSource, String.Format("Auto shutter error: {0}", ex.Message));
 			}
 
-			// Keeps firing after StopAutoShutter; the flag check above only skips the shot.
-			m_autoShutterTimer.Change(m_intervalInMillisecond, Timeout.Infinite);
+			// Keeps firing after StopAutoShutter; the flag check above only skips the shot. Dispose
+			// ends the timer.
+			if (!IsDisposed)
+			{
+				m_autoShutterTimer.Change(m_intervalInMillisecond, Timeout.Infinite);
+			}
 		}
 
 		//--------------------------------------------------------------
@@ -561,9 +578,9 @@ namespace GenLib.Camera
 				Directory.CreateDirectory(timePath);
 			}
 
-			// Milliseconds are not padded, so 12:00:01.5 becomes ..._12-00-01_5.jpg; two photos in
-			// the same millisecond share a name and the later one overwrites.
-			String filePath = String.Format("Image_{0:yyyy-MM-dd_HH-mm-ss}_{1}.jpg", time, time.Millisecond);
+			// Milliseconds are padded to three digits, so 12:00:01.005 becomes ..._12-00-01_005.jpg;
+			// two photos in the same millisecond share a name and the later one overwrites.
+			String filePath = String.Format("Image_{0:yyyy-MM-dd_HH-mm-ss}_{1:000}.jpg", time, time.Millisecond);
 			filePath = Path.Combine(timePath, filePath);
 
 			String msg;

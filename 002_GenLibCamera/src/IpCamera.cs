@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Timers;
+using System.Text.RegularExpressions;
 
 using WebEye.Controls.WinForms.StreamPlayerControl;
 
@@ -45,7 +46,8 @@ namespace GenLib.Camera
 			error = null;
 			DevicePath = devicePath;
 
-			Logger.Info(LogSource, String.Format("Initing IP camera: \"{0}\"", devicePath));
+			// User info in the path is left out of the log, so a password in the URL is not written.
+			Logger.Info(LogSource, String.Format("Initing IP camera: \"{0}\"", Regex.Replace(devicePath ?? String.Empty, "(?<=//)[^/]*@", String.Empty)));
 
 			Uri uri;
 			try
@@ -145,7 +147,7 @@ namespace GenLib.Camera
 				m_player.Dispose();
 				m_player = null;
 				
-				Logger.Info(LogSource, String.Format("<<< Stopped streaming from: {0}", TargetDevicePath));
+				Logger.Info(LogSource, String.Format("<<< Stopped streaming from: {0}", Regex.Replace(TargetDevicePath ?? String.Empty, "(?<=//)[^/]*@", String.Empty)));
 			}
 		}
 	}

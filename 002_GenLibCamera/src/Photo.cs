@@ -59,7 +59,7 @@ namespace GenLib.Camera
 		//--------------------------------------------------------------
 		public override string ToString()
 		{
-			return String.Format("Photo taken at {0:yyyy-MM-dd HH:mm:ss}.{1}. Desc:{2}, Filename={3}"
+			return String.Format("Photo taken at {0:yyyy-MM-dd HH:mm:ss}.{1:000}. Desc:{2}, Filename={3}"
 				, this.Time, this.Time.Millisecond, this.Description, this.Filename);
 		}
 	}

@@ -253,13 +253,13 @@ namespace WeighbridgeModule.JasperPrinting
 			
 			// Swing rate info
 			var rateInfo = ticket.GetEmbeddedRate();
-			// Swing rate keys are set only when swing rate is enabled and resolved without error.
-			// Otherwise the tokens are stripped later and print blank.
+			// Swing rate keys are set only when swing rate is enabled and resolved without error,
+			// which needs a session. Otherwise the tokens are stripped later and print blank.
 			if (rateInfo == null)
 			{
 				GenLib.Utils.Logger.Warn(LogSource, $"No embedded rate info is found");
 			}
-			else if (rateInfo.SwingRateEnabled)
+			else if (rateInfo.SwingRateEnabled && session != null)
 			{
 				var swingInfo = session.GetSwingRateInfo(ticket, rateInfo);
 				if (string.IsNullOrEmpty(swingInfo.Error))
@@ -458,7 +458,7 @@ namespace WeighbridgeModule.JasperPrinting
 				}
 				
 				// Strip off any unneeded tokens
-				var cleanedText = System.Text.RegularExpressions.Regex.Replace(sb.ToString(), @"\{\{.*\}\}", string.Empty);
+				var cleanedText = System.Text.RegularExpressions.Regex.Replace(sb.ToString(), @"\{\{.*?\}\}", string.Empty);
 				
 				// Generate input.xml
 				templateFile = Path.Combine(appFolder, "input.xml");

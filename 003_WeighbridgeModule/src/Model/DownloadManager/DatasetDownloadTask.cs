@@ -163,7 +163,8 @@ namespace WeighbridgeModule.Model.DownloadManager
 
             this.m_worker = new BackgroundWorker();
             this.m_worker.WorkerSupportsCancellation = true;
-            this.m_worker.DoWork += (a, b) => { this.DoWork(); };
+            // A download cancelled while it ran ends as cancelled, not as completed.
+            this.m_worker.DoWork += (a, b) => { this.DoWork(); b.Cancel = ((BackgroundWorker)a).CancellationPending; };
             this.m_worker.RunWorkerCompleted += this.OnWorkerRunCompleted;
             this.m_worker.RunWorkerAsync();
         }
@@ -187,8 +188,9 @@ namespace WeighbridgeModule.Model.DownloadManager
                 {
                     this.DownloadedCount = this.DoGetDownloadedCount();
                 }
-                // Reading Result rethrows any exception thrown in DoWork, sending control to the
-                // catch below, which is why it comes after the count is read.
+                // Reading Result rethrows any exception thrown in DoWork, or throws when the work was
+                // cancelled, sending control to the catch below, which is why it comes after the
+                // count is read.
                 object result = e.Result; // this will raise exception if there were any errors.
 
                 this.LastCompletedTime = DateTime.Now;
