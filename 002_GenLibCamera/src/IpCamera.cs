@@ -41,13 +41,19 @@ namespace GenLib.Camera
 		}
 
 		//--------------------------------------------------------------
+		// The path for the log: user info is left out, so a password in the URL is not written.
+		private static String WithoutUserInfo(String devicePath)
+		{
+			return Regex.Replace(devicePath ?? String.Empty, "(?<=//)[^/]*@", String.Empty);
+		}
+
+		//--------------------------------------------------------------
 		protected override CameraStatus DoConnect(string devicePath, out string error)
 		{
 			error = null;
 			DevicePath = devicePath;
 
-			// User info in the path is left out of the log, so a password in the URL is not written.
-			Logger.Info(LogSource, String.Format("Initing IP camera: \"{0}\"", Regex.Replace(devicePath ?? String.Empty, "(?<=//)[^/]*@", String.Empty)));
+			Logger.Info(LogSource, String.Format("Initing IP camera: \"{0}\"", WithoutUserInfo(devicePath)));
 
 			Uri uri;
 			try
@@ -147,7 +153,7 @@ namespace GenLib.Camera
 				m_player.Dispose();
 				m_player = null;
 				
-				Logger.Info(LogSource, String.Format("<<< Stopped streaming from: {0}", Regex.Replace(TargetDevicePath ?? String.Empty, "(?<=//)[^/]*@", String.Empty)));
+				Logger.Info(LogSource, String.Format("<<< Stopped streaming from: {0}", WithoutUserInfo(TargetDevicePath)));
 			}
 		}
 	}
