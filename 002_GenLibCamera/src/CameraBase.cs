@@ -35,7 +35,7 @@ namespace GenLib.Camera
 		/// Serializes DoCaptureFrame between the reconnect probe, TakePhoto and the auto shutter
 		/// thread pool callback.
 		/// </summary>
-		private object m_frmaeLock = new object();
+		private object m_frameLock = new object();
 		//--------------------------------------------------------------
 		private System.Threading.Timer m_autoShutterTimer;
 		private int m_intervalInMillisecond;
@@ -247,7 +247,7 @@ namespace GenLib.Camera
 		private Bitmap CaptureFrameSafely()
 		{
 
-			lock (m_frmaeLock)
+			lock (m_frameLock)
 			{
 				return DoCaptureFrame();
 			}
