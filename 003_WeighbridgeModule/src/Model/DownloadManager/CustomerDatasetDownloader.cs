@@ -59,13 +59,13 @@ namespace WeighbridgeModule.Model.DownloadManager
 
             int currentOffset = 0;
 
-            bool testAgain = true;
+            bool hasMore = true;
 
             DateTime latestDownloadTimeFound = DateTime.MinValue;
 
             int retryCount = 0;
 
-            while (!this.Worker.CancellationPending && testAgain)
+            while (!this.Worker.CancellationPending && hasMore)
             {
                 // The offset is the number of items received so far; with pages of 1000, the third
                 // request starts at offset 2000.
@@ -74,16 +74,16 @@ namespace WeighbridgeModule.Model.DownloadManager
                 string strOpResult = null;
                 try
                 {
-                    customers = this.Session.Service.GetCustomers(startTimestamp, currentOffset, maxCount, out testAgain);
+                    customers = this.Session.Service.GetCustomers(startTimestamp, currentOffset, maxCount, out hasMore);
                 }
                 catch (Exception ex)
                 {
                     // Error occured: Try again with error message.
                     retryCount++;
                     strOpResult = ex.Message;
-                    string e = $"Error: \"{strOpResult}\". Retry in 5 sec... ({retryCount}/10)";
-                    Logger.Error(LogSource, e);
-                    this.ReportProgress(e, -1);
+                    string message = $"Error: \"{strOpResult}\". Retry in 5 sec... ({retryCount}/10)";
+                    Logger.Error(LogSource, message);
+                    this.ReportProgress(message, -1);
                 }
 
                 // The counter is never reset after a successful page, so ten failures spread over
@@ -107,7 +107,7 @@ namespace WeighbridgeModule.Model.DownloadManager
                     itemCount = itemCount + customers.Count;
                     // An empty page also ends the loop, even if the server reports more, so a
                     // wrong hasMore flag cannot cause endless polling.
-                    testAgain = testAgain && customers.Count > 0;
+                    hasMore = hasMore && customers.Count > 0;
 
                     //Save all customers onto disk.
                     CustomerRepository.SaveCustomers(customers);
@@ -143,9 +143,9 @@ namespace WeighbridgeModule.Model.DownloadManager
 
             TimeSpan elapsed = DateTime.Now - startTime;
 
-            // testAgain is false only when the server reported no more pages, or a page came back
+            // hasMore is false only when the server reported no more pages, or a page came back
             // empty.
-            if (!testAgain)
+            if (!hasMore)
             {
                 Logger.Info(LogSource, $"Customers downloaded, {itemCount} in total, latest updated: {LatestUpdatedTime:s}, took {elapsed.TotalSeconds:0.0} sec.");
             }

@@ -340,26 +340,26 @@ namespace WeighbridgeModule.Model.DownloadManager
 
             int currentOffset = 0;
 
-            bool testAgain = true;
+            bool hasMore = true;
             int retryCount = 0;
 
-            while (!this.Worker.CancellationPending && testAgain)
+            while (!this.Worker.CancellationPending && hasMore)
             {
                 currentOffset = itemCount;
                 List<T> tList = null;
                 string strOpResult = null;
                 try
                 {
-                    tList = doDownloadOnePage(currentOffset, maxCount, out testAgain);
+                    tList = doDownloadOnePage(currentOffset, maxCount, out hasMore);
                 }
                 catch (System.Exception ex)
                 {
                     // Error occured: Try again with error message.
                     retryCount++;
                     strOpResult = ex.Message;    // save the error message.
-                    string w = $"Error: \"{strOpResult}\". Retry in 5 sec... ({retryCount}/10)";
-                    Logger.Error(LogSource, w);
-                    this.ReportProgress(w, -1);
+                    string message = $"Error: \"{strOpResult}\". Retry in 5 sec... ({retryCount}/10)";
+                    Logger.Error(LogSource, message);
+                    this.ReportProgress(message, -1);
                 }
 
                 if (retryCount >= 10)
@@ -379,7 +379,7 @@ namespace WeighbridgeModule.Model.DownloadManager
                     itemCount = itemCount + tList.Count;
                     // An empty page ends the loop even when hasMore is true, so it cannot request
                     // the same empty range forever.
-                    testAgain = testAgain && tList.Count > 0;
+                    hasMore = hasMore && tList.Count > 0;
                     doSaveData(tList);
                     // Counts only this run, so for a task that calls PagedDownload twice the value
                     // resets at the start of the second call.
@@ -390,7 +390,7 @@ namespace WeighbridgeModule.Model.DownloadManager
 
             TimeSpan elapsed = DateTime.Now - startTime;
 
-            if (!testAgain)
+            if (!hasMore)
             {
                 Logger.Info(LogSource, $"All data downloaded, {itemCount} in total, took {elapsed.TotalSeconds:0.0} sec.");
             }

@@ -50,9 +50,9 @@ namespace WeighbridgeModule.Model.DownloadManager
                     // Error occured: Try again with error message.
                     retryCount++;
                     strOpResult = ex.Message;    // save the error message.
-                    string w = $"Error: \"{strOpResult}\". Retry in 5 sec... ({retryCount}/10)";
-                    Logger.Error(LogSource, w);
-                    this.ReportProgress(w, -1);
+                    string message = $"Error: \"{strOpResult}\". Retry in 5 sec... ({retryCount}/10)";
+                    Logger.Error(LogSource, message);
+                    this.ReportProgress(message, -1);
                 }
 
                 // Ten failed requests in a row (no success resets the counter) raise an exception,
