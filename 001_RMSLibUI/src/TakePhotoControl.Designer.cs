@@ -203,7 +203,7 @@ namespace RMSLib.UI
             this.btnShowCameraView.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.btnShowCameraView.TextImageRelation = System.Windows.Forms.TextImageRelation.ImageAboveText;
             this.btnShowCameraView.UseVisualStyleBackColor = true;
-            this.btnShowCameraView.Click += new System.EventHandler(this.btnShowCamera_Click);
+            this.btnShowCameraView.Click += new System.EventHandler(this.btnShowCameraView_Click);
             // 
             // btnShowPhotoView
             // 
@@ -219,7 +219,7 @@ namespace RMSLib.UI
             this.btnShowPhotoView.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.btnShowPhotoView.TextImageRelation = System.Windows.Forms.TextImageRelation.ImageAboveText;
             this.btnShowPhotoView.UseVisualStyleBackColor = true;
-            this.btnShowPhotoView.Click += new System.EventHandler(this.btnShowHistory_Click);
+            this.btnShowPhotoView.Click += new System.EventHandler(this.btnShowPhotoView_Click);
             // 
             // TakePhotoControl
             // 

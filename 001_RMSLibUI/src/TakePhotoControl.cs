@@ -19,7 +19,7 @@ namespace RMSLib.UI
         {
             InitializeComponent();
             picImage.Paint += picImage_Paint;
-            panelViewContainer.Paint += panelNewPhoto_Paint;
+            panelViewContainer.Paint += panelViewContainer_Paint;
         }
 
         ColorScheme m_colorScheme = ColorScheme.Day;
@@ -461,7 +461,7 @@ namespace RMSLib.UI
             labErrorMsg.Hide();
         }
 
-        void panelNewPhoto_Paint(object sender, PaintEventArgs e)
+        void panelViewContainer_Paint(object sender, PaintEventArgs e)
         {
             using (Pen pen = new Pen(Color.DarkGray))
             {
@@ -595,12 +595,12 @@ namespace RMSLib.UI
             }
         }
 
-        private void btnShowHistory_Click(object sender, EventArgs e)
+        private void btnShowPhotoView_Click(object sender, EventArgs e)
         {
             CurrentViewMode = ViewMode.PhotoView;
         }
 
-        private void btnShowCamera_Click(object sender, EventArgs e)
+        private void btnShowCameraView_Click(object sender, EventArgs e)
         {
             CurrentViewMode = ViewMode.CameraView;
         }
