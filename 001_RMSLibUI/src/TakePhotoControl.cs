@@ -389,9 +389,8 @@ namespace RMSLib.UI
                 // state.
                 if (m_selectedImageIndex >= 0)
                 {
-                    int selectedIndex = m_selectedImageIndex;
-                    btnPrevImage.Enabled = selectedIndex > 0;
-                    btnNextImage.Enabled = selectedIndex < m_photos.Count - 1;
+                    btnPrevImage.Enabled = m_selectedImageIndex > 0;
+                    btnNextImage.Enabled = m_selectedImageIndex < m_photos.Count - 1;
                 }
             }
         }
