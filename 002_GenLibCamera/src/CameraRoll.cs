@@ -73,9 +73,7 @@ namespace GenLib.Camera
 					}
 					else
 					{
-						Photo toBeRemove = m_photos.Dequeue();
-
-						removedPhotos.Add(toBeRemove);
+						removedPhotos.Add(m_photos.Dequeue());
 						result = true;
 					}
 				}
