@@ -334,7 +334,7 @@ namespace WeighbridgeModule.JasperPrinting
 		
 		public static string CreatePdf(Session session, Ticket ticket, Customer customer, ExtDriver driver, string jasperFilename, out string error)
 		{
-			GenLib.Utils.Logger.Info("DocketPdfBuilder", $"Creating PDF for Jasper file: {jasperFilename}");
+			GenLib.Utils.Logger.Info(LogSource, $"Creating PDF for Jasper file: {jasperFilename}");
 			error = null;
 			
 			var param = GenerateTemplateValues(session, ticket, customer, driver);
@@ -353,15 +353,15 @@ namespace WeighbridgeModule.JasperPrinting
 		
 		public static string CreatePdfForOverweightNotice(ExtDriverOffence offence, string jasperFilename, out string error)
 		{
-			GenLib.Utils.Logger.Info("DocketPdfBuilder", $"Creating PDF for Jasper file: {jasperFilename}");
+			GenLib.Utils.Logger.Info(LogSource, $"Creating PDF for Jasper file: {jasperFilename}");
 			error = null;
 			
 			var param = new Dictionary<string, string>();
 			FillDriverInfo(offence.Driver, param);
 			
-			// Without an induction, each level shows -1. Here five levels are assumed. When an
+			// Without an induction, each of the OffenceLevelCount levels shows -1. When an
 			// induction exists, its array length decides how many levels are written.
-			var offences = Enumerable.Repeat(-1, 5).ToArray();
+			var offences = Enumerable.Repeat(-1, ExtDriverOffence.OffenceLevelCount).ToArray();
 			var induction = offence.Driver.LatestInduction;
 			if (induction != null)
 			{
