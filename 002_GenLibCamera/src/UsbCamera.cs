@@ -147,7 +147,7 @@ namespace GenLib.Camera
 				m_initInProgress = false;
 			}
 
-			// Example: any exception or failed Init ends here as Error, with m_device released and
+			// Any exception or failed Init ends here as Error, with m_device released and
 			// null.
 			if (!result)
 				return CameraStatus.Error;
